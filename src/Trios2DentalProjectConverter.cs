@@ -723,7 +723,7 @@ namespace SylaNex.Trios
       StringBuilder sbFilesTransferFailed = new StringBuilder();
 
       // ########## 3OX PROJEKTDatei ########
-      string projectTargetFilePath = dentalProjectDirectory + "\\" + triosProjectFileNameOnly;
+      string projectTargetFilePath = Path.Combine(dentalProjectDirectory, triosProjectFileNameOnly);
       try
       {
         if (File.Exists(this.TriosProjectFileName))
@@ -1292,7 +1292,7 @@ namespace SylaNex.Trios
         foreach (string tId in toothIdList)
         {
           // the number of the antagonist tooth must be calculated
-          var antagonistToothNumber = exoScanManager.ToothServices.GetAntagonistToothNumber(tId);
+          var antagonistToothNumber = solverenScanManager.ToothServices.GetAntagonistToothNumber(tId);
           // Antagonists are created without a practice, so no custom work definition is applied to
           // them. The antagonist number must parse as an integer.
           ToothWork antagonistWork = this.CreateToothWorkFromWorkDefinition(antagonistWd, int.Parse(antagonistToothNumber), null, false, null);

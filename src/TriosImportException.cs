@@ -12,6 +12,11 @@ namespace SylaNex.Trios
             : base(exMessage)
         {
         }
+
+        public TriosImportException(string exMessage, Exception innerException)
+            : base(exMessage, innerException)
+        {
+        }
     }
 
     /// <summary>

@@ -33,9 +33,9 @@ namespace SylaNex.Trios.Model.Trios
                 {
                     return false;
                 }
-                // Needs both a connector marker (an id, or a type other than Normal) and a mesial
+                // Needs both a connector marker (an id, or a type other than None) and a mesial
                 // neighbour in the same block. A null block always means no connector.
-                return (ToothWorkBlock.ConnectorId != null || ToothWorkBlock.ConnectorType != ConnectorType.Normal) && ToothWorkBlock.GetMesial(this) != null;
+                return (ToothWorkBlock.ConnectorId != null || ToothWorkBlock.ConnectorType != ConnectorType.None) && ToothWorkBlock.GetMesial(this) != null;
             }
         }
 

@@ -172,7 +172,7 @@ namespace SylaNex.Trios.Model.Trios
 
         /// <summary>
         /// Parsed case-insensitively as a member name or a number. A numeric string such as "7"
-        /// parses even if no member has that value. Null or empty gives UnknownSolveren.
+        /// parses even if no member has that value. Null or empty gives UnknownExo.
         /// </summary>
         [XmlIgnore]
         public ScanType ScanType
@@ -180,8 +180,8 @@ namespace SylaNex.Trios.Model.Trios
             get
             {
 
-                if (string.IsNullOrEmpty(ScanTypeString)) return ScanType.UnknownSolveren;
-                ScanType st = ScanType.UnknownSolveren;
+                if (string.IsNullOrEmpty(ScanTypeString)) return ScanType.UnknownExo;
+                ScanType st = ScanType.UnknownExo;
                 Enum.TryParse(ScanTypeString, true, out st);
                 return st;
             }
