@@ -1048,8 +1048,9 @@ namespace SylaNex.Trios
       // Existing files in the folder are overwritten.
       archive.ExtractToDirectory(projectTempDir, overwriteFiles: true);
       // Set right after extraction, before the project file is searched, so CleanUp removes the
-      // temporary folder even when the search below throws.
+      // temporary folder, and not the archive's folder, even when the search below throws.
       this._removeProjectOnCleanup = true;
+      TriosProjectDir = projectTempDir;
       archive.Dispose();
 
       // update project name
