@@ -182,6 +182,7 @@ namespace SylaNex.Trios
         }
         catch (Exception e)
         {
+          importStatus = ImportStatus.Error;
           warnings = Translation.StringFormat("ScanImport03.ErrorProcessingDirectFormat", _triosProjectDirectSource, ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(e));
           this._clog.AppendLineAndSave("Error extracting trios archive. Exception: {0}", ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(e));
           this._logger.Error("Error extracting trios archive", e);
@@ -299,7 +300,10 @@ namespace SylaNex.Trios
       this.mappingDB = null;
       try
       {
-        this.mappingDB = (MappingDB)xmlDeserializer.Deserialize(new FileStream(this._mappingDBFileName, FileMode.Open, FileAccess.Read));
+        using (FileStream mappingDBStream = new FileStream(this._mappingDBFileName, FileMode.Open, FileAccess.Read))
+        {
+          this.mappingDB = (MappingDB)xmlDeserializer.Deserialize(mappingDBStream);
+        }
         this._clog.AppendLine("mappings loaded");
       }
       catch (Exception e)
@@ -1045,13 +1049,19 @@ namespace SylaNex.Trios
       string projectTempDir = Path.Combine(tempDirPath, string.Format("welnodor\\sylanex\\scanimport03\\{0}-{1}\\", fileNameWoExt, timeExpression));
 
       _logger.DebugFormat("extracting project {0} to {1}", fileNameWoExt, projectTempDir);
-      // Existing files in the folder are overwritten.
-      archive.ExtractToDirectory(projectTempDir, overwriteFiles: true);
+      // Existing files in the folder are overwritten. The archive is closed even when extraction fails.
+      try
+      {
+        archive.ExtractToDirectory(projectTempDir, overwriteFiles: true);
+      }
+      finally
+      {
+        archive.Dispose();
+      }
       // Set right after extraction, before the project file is searched, so CleanUp removes the
       // temporary folder, and not the archive's folder, even when the search below throws.
       this._removeProjectOnCleanup = true;
       TriosProjectDir = projectTempDir;
-      archive.Dispose();
 
       // update project name
       // attempt 1: use default 3ox name as old

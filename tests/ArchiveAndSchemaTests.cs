@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using DentalConfig;
+using SylaNex.Import.Common;
 using SylaNex.Trios.Model.Trios;
 using Xunit;
 using static SylaNex.Trios.Tests.Orders;
@@ -36,12 +37,13 @@ namespace SylaNex.Trios.Tests
         }
 
         [Fact]
-        public void Convert_ArchiveThatIsNotAZip_GivesNull()
+        public void Convert_ArchiveThatIsNotAZip_GivesNullAndError()
         {
             using var host = new Host();
             string archive = host.WriteOrder("order1.3oxz", "not a zip");
 
-            Assert.Null(host.Convert(archive, out _, out var warnings));
+            Assert.Null(host.Convert(archive, out var status, out var warnings));
+            Assert.Equal(ImportStatus.Error, status);
             Assert.Contains("BadArchive", warnings);
         }
 
