@@ -123,6 +123,7 @@ namespace SylaNex.Trios
 				}
 				catch (Exception ex)
 				{
+					importStatus = ImportStatus.Failed;
 					warnings = ConfigBase.Translation.StringFormat("ScanImport03.ErrorProcessingDirectFormat", _triosProjectDirectSource, ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(ex)); 
 					_clog.AppendLineAndSave("Error extracting trios archive. Exception: {0}", ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(ex));
 					_logger.Error("Error extracting trios archive", ex);
@@ -232,7 +233,10 @@ namespace SylaNex.Trios
 			mappingDB = null;
 			try
 			{
-				mappingDB = (Trios.Model.Mapping.MappingDB)xmlSerializer.Deserialize(new FileStream(_mappingDBFileName, FileMode.Open, FileAccess.Read));
+				using (var mappingDBStream = new FileStream(_mappingDBFileName, FileMode.Open, FileAccess.Read))
+				{
+					mappingDB = (Trios.Model.Mapping.MappingDB)xmlSerializer.Deserialize(mappingDBStream);
+				}
 				_clog.AppendLine("mappings loaded");
 			}
 			catch (Exception e)
@@ -289,8 +293,14 @@ namespace SylaNex.Trios
 			}
 			if(archive != null)
 			{
-				ExtractArchiveEntries(archive, TriosProjectDir, ExtractExistingFileAction.DoNotOverwrite);
-				archive.Dispose();
+				try
+				{
+					ExtractArchiveEntries(archive, TriosProjectDir, ExtractExistingFileAction.DoNotOverwrite);
+				}
+				finally
+				{
+					archive.Dispose();
+				}
 			}
 
 			treatmentFromTrios.Practice = practice;
@@ -859,11 +869,16 @@ namespace SylaNex.Trios
 			var extractDir = Path.Combine(tmpDir, string.Format(@"welnodor\sylanex\scanimport03\{0}-{1}\", projectName, suffix));
 
 			_logger.DebugFormat("extracting project {0} to {1}", projectName, extractDir);
-			ExtractArchiveEntries(zipFile, extractDir, ExtractExistingFileAction.OverwriteSilently);
+			try
+			{
+				ExtractArchiveEntries(zipFile, extractDir, ExtractExistingFileAction.OverwriteSilently);
+			}
+			finally
+			{
+				zipFile.Dispose();
+			}
 
 			_removeProjectOnCleanup = true;
-
-			zipFile.Dispose();
 
 			// check if project file name present:
 			var defaultProjectFileName = projectName + ".3ox";

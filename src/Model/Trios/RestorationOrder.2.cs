@@ -395,9 +395,8 @@ namespace SylaNex.Trios.Model.Trios
                 {
                     return false;
                 }
-                // Throws if ToothWorkBlocks is null, because AllSameJaw returns true for an order
-                // with no teeth.
-                return this.ToothWorkBlocks.FirstOrDefault(e => e.ContainsScanType(ScanType.Antagonist)) != null;
+                // AllSameJaw returns true for an order with no teeth, whose block list may be null.
+                return this.ToothWorkBlocks != null && this.ToothWorkBlocks.FirstOrDefault(e => e.ContainsScanType(ScanType.Antagonist)) != null;
             }
         }
 

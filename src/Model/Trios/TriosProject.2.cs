@@ -81,8 +81,7 @@ namespace SylaNex.Trios.Model.Trios
 						attchmentDesc = String.Format("{0}-{1}{2}", dentalProjectName, "biteregister", ext);
 						break;
 					default:
-						// attchmentDesc is still empty here, so the result starts with "-".
-						attchmentDesc = String.Format("{0}-{1}", attchmentDesc, fileName);
+						attchmentDesc = String.Format("{0}-{1}", dentalProjectName, fileName);
 						break;
 				}
 				if (attchmentDesc != "" && IsInsideDirectory(dir, imageFile.FilePath))
