@@ -24,18 +24,11 @@ namespace SylaNex.Trios
   using System.IO.Compression;
   using DentalConfig;
   using DentalConfig.Utils;
-  using SylaNex.Base.WorkParameters.DAO;
-  using SylaNex.Base.WorkParameters.Model;
-  using SylaNex.Base.WorkParameters.Model.Materials;
-  using SylaNex.Base.WorkParameters.Model.Treatment;
-  using SylaNex.Base.WorkParameters.Model.Treatment.Parameters;
   using SylaNex.DentalObjects;
   using SylaNex.Import.Common;
   using SylaNex.Import.Common.Model.Preferences;
   using SylaNex.ToothWorkSelection;
   using SylaNex.Trios.MaterialResolution;
-  using SylaNex.Trios.Model.Mapping;
-  using SylaNex.Trios.Model.Trios;
   using log4net;
   using static DentalConfig.ConfigBase;
   using Config = DentalConfig.Config;
@@ -66,7 +59,7 @@ namespace SylaNex.Trios
 
     private string _mappingDBFileName;
 
-    private string _TriosProjectDir;
+    private string _triosProjectDir;
 
     /// <summary>
     /// Called when a practice name matches but no practice holds this clinic's import id. Returning
@@ -83,13 +76,13 @@ namespace SylaNex.Trios
     {
       get
       {
-        return _TriosProjectDir;
+        return _triosProjectDir;
       }
 
       private set
       {
-        _logger?.DebugFormat("updating TriosProjectDir from {0} to {1}", _TriosProjectDir, value);
-        _TriosProjectDir = value;
+        _logger?.DebugFormat("updating TriosProjectDir from {0} to {1}", _triosProjectDir, value);
+        _triosProjectDir = value;
       }
     }
 
@@ -127,7 +120,7 @@ namespace SylaNex.Trios
     private DAOFactory _daoFactory;
     private ILog _logger;
 
-    private Dictionary<WorkDefinition, CustomWorkDefinition> cwdCache = new();
+    private Dictionary<WorkDefinition, CustomWorkDefinition> customWorkDefinitionCache = new();
 
     public Trios2DentalProjectConverter(string triosProjectFileName, string mappingDBFileName, Func<Laboratory, string, IList<Practice>> practiceByNameLookup, bool unpackZippedScanData)
     {
@@ -234,10 +227,10 @@ namespace SylaNex.Trios
       StringBuilder sbWarnings = new StringBuilder();
       bool hasAnyWarningOccurred = false;
 
-      OrderExchangeMessage triosDeserializer = null;
+      OrderExchangeMessage orderExchangeMessage = null;
       try
       {
-        triosDeserializer = OrderExchangeMessage.Load(this.TriosProjectFileName);
+        orderExchangeMessage = OrderExchangeMessage.Load(this.TriosProjectFileName);
         this._clog.AppendLine("Project loaded.");
       }
       catch (Exception e)
@@ -248,10 +241,10 @@ namespace SylaNex.Trios
         return null;
       }
 
-      OrderRequest parsingContext = null;
+      OrderRequest orderRequest = null;
       try
       {
-        parsingContext = triosDeserializer.Validate();
+        orderRequest = orderExchangeMessage.Validate();
         this._clog.AppendLine("Project validated.");
       }
       catch (Exception ex)
@@ -262,9 +255,9 @@ namespace SylaNex.Trios
         return null;
       }
 
-      triosDeserializer.Setup(parsingContext.Order, TriosProjectFileName);
+      orderExchangeMessage.Setup(orderRequest.Order, TriosProjectFileName);
 
-      this.TriosProject = parsingContext.Order;
+      this.TriosProject = orderRequest.Order;
 
       if (_enforceNativeScanDataFormat)
       {
@@ -392,9 +385,9 @@ namespace SylaNex.Trios
                       entry.FullName, triosSourceZippedPath);
                   continue;
                 }
-                // Entries of zero length and entries carrying the MS-DOS directory attribute
-                // (0x10) are both created as directories and never as files.
-                if (entry.Length == 0 || (entry.ExternalAttributes & 0x10) != 0)
+                // Entries of zero length and entries carrying the directory attribute are both created
+                // as directories and never as files.
+                if (entry.Length == 0 || (entry.ExternalAttributes & (int)FileAttributes.Directory) != 0)
                 {
                   // directory entry
                   _logger.DebugFormat("creating directory {0}", absoluteEntryPath);
@@ -518,7 +511,7 @@ namespace SylaNex.Trios
       StringBuilder sbImportInfoBlock = new StringBuilder();
 
       sbImportInfoBlock.AppendLine("ProjectFileName:" + this.TriosProjectFileName);
-      sbImportInfoBlock.AppendLine("ExportFormatVersion:" + triosDeserializer.Version);
+      sbImportInfoBlock.AppendLine("ExportFormatVersion:" + orderExchangeMessage.Version);
       sbImportInfoBlock.AppendLine("ScannedBy:" + TriosProject.InnerOrder.RestorationOrder.OrderInfo.ScanSource);
 
       if (!string.IsNullOrEmpty(warnings))
@@ -623,17 +616,17 @@ namespace SylaNex.Trios
       // handle order teeth
       foreach (ToothWorkInfo triosTooth in this.TriosProject.InnerOrder.RestorationOrder.Teeth)
       {
-        ToothMaterial tm;
+        ToothMaterial toothMaterial;
         // The resolver must return an entry for every order tooth. A missing one aborts the whole
         // import.
-        if (!teethMaterials.TryGetValue((MaterialResolver.ToothKey)triosTooth, out tm))
+        if (!teethMaterials.TryGetValue(triosTooth, out toothMaterial))
         {
           throw new TriosImportException(Translation.StringFormat("ScanImport03.MaterialResolutionFailed", triosTooth.ToothIdLocalized));
         }
 
-        if (tm.IsResolved)
+        if (toothMaterial.IsResolved)
         {
-          this.AddToothWork(triosTooth, tm.Material, treatmentFromTrios);
+          this.AddToothWork(triosTooth, toothMaterial.Material, treatmentFromTrios);
           continue;
         }
 
@@ -643,19 +636,19 @@ namespace SylaNex.Trios
 
         // Neither workType nor Material could be resolved, tooth must be skipped
         // Furthermore warning must be logged
-        if (tm.WorkType == null)
+        if (toothMaterial.WorkType == null)
         {
-          sbWarnings.AppendLine(tm.Warning);
+          sbWarnings.AppendLine(toothMaterial.Warning);
           sbWarnings.AppendLine(Translation.StringFormat("ScanImport03.ToothSkipped", triosTooth.ToothIdLocalized));
           continue;
         }
 
-        sbWarnings.AppendLine(tm.Warning);
+        sbWarnings.AppendLine(toothMaterial.Warning);
         sbWarnings.AppendLine(Translation.StringFormat("ScanImport03.MaterialResolutionTryingFallback", triosTooth.ToothIdLocalized));
 
-        if (tm.WorkType.UsedMaterials.Count == 0)
+        if (toothMaterial.WorkType.UsedMaterials.Count == 0)
         {
-          sbWarnings.AppendLine(Translation.StringFormat("ScanImport03.WorkTypeHasNoMaterialsAssigned", triosTooth.ToothIdLocalized, tm.WorkType.WorkName));
+          sbWarnings.AppendLine(Translation.StringFormat("ScanImport03.WorkTypeHasNoMaterialsAssigned", triosTooth.ToothIdLocalized, toothMaterial.WorkType.WorkName));
           continue;
         }
 
@@ -671,18 +664,18 @@ namespace SylaNex.Trios
         if (materialToFallback == null)
         {
           // no material fallback --> use always first work definition
-          wd = tm.WorkType.UsedMaterials[0];
-          sbWarnings.AppendLine(Translation.StringFormat("ScanImport03.MaterialMissingAndNoDefaultUsingFirst", triosTooth.ToothIdLocalized, wd.Material.FullName, tm.WorkType.WorkName));
+          wd = toothMaterial.WorkType.UsedMaterials[0];
+          sbWarnings.AppendLine(Translation.StringFormat("ScanImport03.MaterialMissingAndNoDefaultUsingFirst", triosTooth.ToothIdLocalized, wd.Material.FullName, toothMaterial.WorkType.WorkName));
         }
         else
         {
           // there is material fallback setting, set preferred material
-          wd = tm.WorkType.GetWorkDefinition(materialToFallback);
+          wd = toothMaterial.WorkType.GetWorkDefinition(materialToFallback);
           if (wd == null)
           {
             // work type does not know specific material --> always first from list
-            wd = tm.WorkType.UsedMaterials[0];
-            sbWarnings.AppendLine(Translation.StringFormat("ScanImport03.MaterialMissingUsingFirst", triosTooth.ToothIdLocalized, Material.Translate(materialToFallback), tm.WorkType.WorkName, wd.Material.FullName));
+            wd = toothMaterial.WorkType.UsedMaterials[0];
+            sbWarnings.AppendLine(Translation.StringFormat("ScanImport03.MaterialMissingUsingFirst", triosTooth.ToothIdLocalized, Material.Translate(materialToFallback), toothMaterial.WorkType.WorkName, wd.Material.FullName));
           }
         }
 
@@ -1086,7 +1079,7 @@ namespace SylaNex.Trios
 
       try
       {
-        threeOx = Directory.GetFiles(projectTempDir, "*.3ox"); ;
+        threeOx = Directory.GetFiles(projectTempDir, "*.3ox");
 
         // The recursive search is a second pass. It runs only when the top level has no .3ox and
         // the setting allows it.
@@ -1193,11 +1186,6 @@ namespace SylaNex.Trios
         {
           foundZipFile = files[0];
         }
-      }
-
-      if (foundZipFile == null)
-      {
-        return null;
       }
 
       return foundZipFile;
@@ -1362,7 +1350,7 @@ namespace SylaNex.Trios
 
       sbNotes.AppendLine();
       sbNotes.AppendLine(Translation["ScanImport03.Notes.ExternalCaseId"] + ":");
-      sbNotes.AppendLine(TriosProject.OrderId.ToString() ?? "");
+      sbNotes.AppendLine(TriosProject.OrderId.ToString());
 
       sbNotes.AppendLine();
 
@@ -1481,25 +1469,25 @@ namespace SylaNex.Trios
     /// </summary>
     private ToothWork CreateToothWorkFromWorkDefinition(WorkDefinition wd, int toothID, Practice practice, bool situScanIsPresent, string implantType)
     {
-      ToothWork inputTooth = new ToothWork();
+      ToothWork toothWork = new ToothWork();
 
-      inputTooth.WorkTypeString = wd.WorkType.ShortName;
-      inputTooth.MaterialString = wd.Material.ShortName;
-      inputTooth.ToothId = toothID.ToString() ?? "";
+      toothWork.WorkTypeString = wd.WorkType.ShortName;
+      toothWork.MaterialString = wd.Material.ShortName;
+      toothWork.ToothId = toothID.ToString();
 
       // get custom work definition for this practice
       // by reading it once into worktype-material key based cache
-      CustomWorkDefinition cwd = null;
+      CustomWorkDefinition customWorkDefinition = null;
       if (practice != null)
       {
         // The cache is keyed by work definition only and lives as long as this converter, which
         // serves one practice per import. A null lookup result is cached too.
-        if (!cwdCache.ContainsKey(wd))
+        if (!customWorkDefinitionCache.ContainsKey(wd))
         {
-          cwdCache[wd] = SylaNex.DataAccess.DAOFactory.CustomWorkDefinitionDAO.GetCustomWorkDefinition(
+          customWorkDefinitionCache[wd] = SylaNex.DataAccess.DAOFactory.CustomWorkDefinitionDAO.GetCustomWorkDefinition(
               wd.WorkType.ShortName, wd.Material.ShortName, practice);
         }
-        cwd = cwdCache[wd];
+        customWorkDefinition = customWorkDefinitionCache[wd];
       }
 
       // NUMERIC
@@ -1512,9 +1500,9 @@ namespace SylaNex.Trios
         double? valDefault = param.Value;
 
         // Apply custom work definition if available.
-        if (cwd != null)
+        if (customWorkDefinition != null)
         {
-          NumericToothWorkParameter ntParam = CustomWorkDefinition.FindNumericParameter(param.ShortName, cwd.ParamList);
+          NumericToothWorkParameter ntParam = CustomWorkDefinition.FindNumericParameter(param.ShortName, customWorkDefinition.ParamList);
           if (ntParam != null)
           {
             double val = (double)ntParam.Value;
@@ -1529,7 +1517,7 @@ namespace SylaNex.Trios
 
         tParam.Value = valDefault;
 
-        inputTooth.AddItem(tParam);
+        toothWork.AddItem(tParam);
       }
 
       // NUMERIC ENUM
@@ -1542,9 +1530,9 @@ namespace SylaNex.Trios
         double? valDefault = param.Value?.Value;
 
         // Apply custom work definition if available.
-        if (cwd != null)
+        if (customWorkDefinition != null)
         {
-          NumericToothWorkParameter ntParam = CustomWorkDefinition.FindNumericParameter(param.ShortName, cwd.ParamList);
+          NumericToothWorkParameter ntParam = CustomWorkDefinition.FindNumericParameter(param.ShortName, customWorkDefinition.ParamList);
           if (ntParam != null)
           {
             // Numeric enum values from the custom definition are taken without a range check.
@@ -1553,7 +1541,7 @@ namespace SylaNex.Trios
         }
         tParam.Value = valDefault;
 
-        inputTooth.AddItem(tParam);
+        toothWork.AddItem(tParam);
       }
 
       // TEXTUAL PARAMETER
@@ -1584,16 +1572,16 @@ namespace SylaNex.Trios
               return value;
             }, _wpInfo2Use);
 
-        inputTooth.AddItem(tParam);
+        toothWork.AddItem(tParam);
       }
 
       // handle material parameters
       foreach (MaterialParameter matParam in wd.Material.MaterialParameters)
       {
-        inputTooth.MaterialParameterList.Add(new ValuedTextualMaterialParameter() { Parameter = matParam, Value = matParam.DefaultValue });
+        toothWork.MaterialParameterList.Add(new ValuedTextualMaterialParameter() { Parameter = matParam, Value = matParam.DefaultValue });
       }
 
-      return inputTooth;
+      return toothWork;
     }
 
     private Patient GetPatient(Practice practice)
