@@ -104,7 +104,7 @@ namespace SylaNex.Trios.Model.Mapping
             }
             // A null type matches an entry whose TypeClass attribute is missing, because both are
             // null.
-            return ReconstructionTypeFallbacks.FirstOrDefault<TypeClassMapping>(f => f.TriosReconstructionType == type);
+            return ReconstructionTypeFallbacks.FirstOrDefault(f => f.TriosReconstructionType == type);
         }
 
         public RecoTypeMapping GetRecoTypeMapping(string recoTypeId)
@@ -113,7 +113,7 @@ namespace SylaNex.Trios.Model.Mapping
             {
                 return null;
             }
-            return RecoTypeMappingList.FirstOrDefault<RecoTypeMapping>(e => e.SourceRecoTypeId == recoTypeId);
+            return RecoTypeMappingList.FirstOrDefault(e => e.SourceRecoTypeId == recoTypeId);
         }
 
         public MaterialMapping GetMaterialMapping(string materialId)
@@ -122,7 +122,7 @@ namespace SylaNex.Trios.Model.Mapping
             {
                 return null;
             }
-            return MaterialMappingList.FirstOrDefault<MaterialMapping>(e => e.SourceMaterialId == materialId);
+            return MaterialMappingList.FirstOrDefault(e => e.SourceMaterialId == materialId);
         }
 
         public MaterialTypeClassMapping GetMaterialFallbackValue(string typeId)
@@ -131,7 +131,7 @@ namespace SylaNex.Trios.Model.Mapping
             {
                 return null;
             }
-            return MaterialFromTypeClassFallbacks.FirstOrDefault<MaterialTypeClassMapping>(f => f.TypeId == typeId);
+            return MaterialFromTypeClassFallbacks.FirstOrDefault(f => f.TypeId == typeId);
         }
         #endregion
 
@@ -139,14 +139,13 @@ namespace SylaNex.Trios.Model.Mapping
         /// Not part of IMappingDB. Used by ToothWorkInfo.GetImplantType, keyed by the order's
         /// typeID.
         /// </summary>
-        internal ImplantTypeMapping GetImplantTypeMapping(string recoTypeId)
+        internal ImplantTypeMapping GetImplantTypeMapping(string typeId)
         {
-            var recoTypeMappingList = this.ImplantTypeMapping;
-            if (recoTypeMappingList == null)
+            if (this.ImplantTypeMapping == null)
             {
                 return null;
             }
-            return recoTypeMappingList.FirstOrDefault<ImplantTypeMapping>(e => e.TypeId == recoTypeId);
+            return this.ImplantTypeMapping.FirstOrDefault(e => e.TypeId == typeId);
         }
 
         internal ImplantTypeClassMapping GetImplantTypeFallbackValue(string type)
@@ -155,7 +154,7 @@ namespace SylaNex.Trios.Model.Mapping
             {
                 return null;
             }
-            return ImplantTypeFallbacks.FirstOrDefault<ImplantTypeClassMapping>(f => f.TriosReconstructionType == type);
+            return ImplantTypeFallbacks.FirstOrDefault(f => f.TriosReconstructionType == type);
         }
 
 

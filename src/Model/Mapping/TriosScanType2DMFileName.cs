@@ -29,7 +29,7 @@ namespace SylaNex.Trios.Model.Mapping
                 return null;
             }
 
-            var item = this.TriosScanType2DMFileName.FirstOrDefault(new Func<TriosScanType2DMFileName, bool>((TriosScanType2DMFileName e) => e.ScanType == scanType));
+            var item = this.TriosScanType2DMFileName.FirstOrDefault(e => e.ScanType == scanType);
             if (item == null)
             {
                 return null;

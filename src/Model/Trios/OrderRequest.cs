@@ -106,10 +106,10 @@ namespace SylaNex.Trios.Model.Trios
         /// name at both levels and back-links every scan file to its own block. Null block or scan
         /// lists are skipped.
         /// </summary>
-        public void Setup(TriosProject triosProject, string triosProjectName)
+        public void Setup(TriosProject triosProject, string triosProjectFileName)
         {
-            triosProject.ProjectFileName = triosProjectName;
-            triosProject.InnerOrder.RestorationOrder.ProjectFileName = triosProjectName;
+            triosProject.ProjectFileName = triosProjectFileName;
+            triosProject.InnerOrder.RestorationOrder.ProjectFileName = triosProjectFileName;
 
             var toothWorkBlocks = triosProject.InnerOrder.RestorationOrder.ToothWorkBlocks;
 

@@ -106,13 +106,13 @@ namespace SylaNex.Trios.Model.Trios
 
             // The schema is detected once, so every file in the mapping uses the same storage
             // layout.
-            var dmSchema = DetectScanDataStorageSchema();
-            if (dmSchema == ScanDataStorageSchema.Unknown)
+            var storageSchema = DetectScanDataStorageSchema();
+            if (storageSchema == ScanDataStorageSchema.Unknown)
                 return mapping;
 
             // Counts OcclusionBite scans so that later ones get a number: "-biteregister",
             // "-biteregister2", "-biteregister3".
-            int situCount = 0;
+            int biteCount = 0;
 
             foreach (ScanFile sf in distinctScanFiles)
             {
@@ -163,10 +163,10 @@ namespace SylaNex.Trios.Model.Trios
                         break;
                     case ScanType.OcclusionBite:
                         type = "-biteregister";
-                        situCount++;
-                        if (situCount > 1)
+                        biteCount++;
+                        if (biteCount > 1)
                         {
-                            type = type + situCount;
+                            type = type + biteCount;
                         }
                         break;
                     default:
@@ -176,14 +176,14 @@ namespace SylaNex.Trios.Model.Trios
 
                 // Only the extension of the schema-specific name is kept. For example,
                 // ChangedExtension yields ".stl".
-                string dp_fileName = System.IO.Path.GetExtension(sf.GetSchemaSpecificFileName(dmSchema));
+                string dentalProjectFileName = System.IO.Path.GetExtension(sf.GetSchemaSpecificFileName(storageSchema));
 
-                dp_fileName = string.Format("{0}{1}{2}{3}", dentalProjectName, jaw, type, dp_fileName);
-                var fileName = Path.Combine(dirName, sf.GetSchemaSpecificFileName(dmSchema)).ToLowerInvariant();
+                dentalProjectFileName = string.Format("{0}{1}{2}{3}", dentalProjectName, jaw, type, dentalProjectFileName);
+                var fileName = Path.Combine(dirName, sf.GetSchemaSpecificFileName(storageSchema)).ToLowerInvariant();
                 // If two scans resolve to the same path, the first one keeps its name.
                 if (!mapping.ContainsKey(fileName))
                 {
-                    mapping.Add(fileName, dp_fileName);
+                    mapping.Add(fileName, dentalProjectFileName);
                 }
             }
 

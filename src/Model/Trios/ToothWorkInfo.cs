@@ -76,27 +76,27 @@ namespace SylaNex.Trios.Model.Trios
             {
                 return null;
             }
-            SylaNex.Trios.Model.Mapping.ImplantTypeMapping recoTypeMapping = mappingDB.GetImplantTypeMapping(WorkTypeId);
-            string materialResult = null;
-            if (recoTypeMapping != null)
+            SylaNex.Trios.Model.Mapping.ImplantTypeMapping implantTypeMapping = mappingDB.GetImplantTypeMapping(WorkTypeId);
+            string implantType = null;
+            if (implantTypeMapping != null)
             {
-                materialResult = recoTypeMapping.ImplantType;
+                implantType = implantTypeMapping.ImplantType;
             }
 
-            if (string.IsNullOrEmpty(materialResult))
+            if (string.IsNullOrEmpty(implantType))
             {
-                var recoTypeClassMapping = mappingDB.GetImplantTypeFallbackValue(this.ReconstructionTypeString);
-                if (recoTypeClassMapping != null)
+                var implantTypeClassMapping = mappingDB.GetImplantTypeFallbackValue(this.ReconstructionTypeString);
+                if (implantTypeClassMapping != null)
                 {
-                    materialResult = recoTypeClassMapping.ImplantType;
+                    implantType = implantTypeClassMapping.ImplantType;
                 }
             }
 
-            if (string.IsNullOrEmpty(materialResult))
+            if (string.IsNullOrEmpty(implantType))
             {
-                materialResult = mappingDB.DefaultImplantType;
+                implantType = mappingDB.DefaultImplantType;
             }
-            return materialResult;
+            return implantType;
         }
 
         public override string ToString()

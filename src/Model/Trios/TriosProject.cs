@@ -59,33 +59,33 @@ namespace SylaNex.Trios.Model.Trios
             foreach (var topImage in topImageAttachments)
             {
                 var filename = topImage.FileName;
-                var dp_filename = "";
+                var dentalProjectFileName = "";
                 var imageNameNoExt = Path.GetFileNameWithoutExtension(filename).ToLowerInvariant();
                 var ext = Path.GetExtension(filename);
 
                 switch (imageNameNoExt)
                 {
                     case "lowerjawscan":
-                        dp_filename = string.Format("{0}-{1}{2}", dentalProjectName, "lowerjaw", ext);
+                        dentalProjectFileName = string.Format("{0}-{1}{2}", dentalProjectName, "lowerjaw", ext);
                         break;
                     case "upperjawscan":
-                        dp_filename = string.Format("{0}-{1}{2}", dentalProjectName, "upperjaw", ext);
+                        dentalProjectFileName = string.Format("{0}-{1}{2}", dentalProjectName, "upperjaw", ext);
                         break;
                     case "sideview":
-                        dp_filename = string.Format("{0}-{1}{2}", dentalProjectName, "biteregister", ext);
+                        dentalProjectFileName = string.Format("{0}-{1}{2}", dentalProjectName, "biteregister", ext);
                         break;
                     default:
-                        dp_filename = string.Format("{0}-{1}", dentalProjectName, filename);
+                        dentalProjectFileName = string.Format("{0}-{1}", dentalProjectName, filename);
                         break;
 
                 }
 
-                if (dp_filename != "")
+                if (dentalProjectFileName != "")
                 {
                     var absoluteFullName = Path.Combine(dirName, topImage.FilePath).ToLowerInvariant();
                     if (!mapping.ContainsKey(absoluteFullName))
                     {
-                        mapping.Add(absoluteFullName, dp_filename);
+                        mapping.Add(absoluteFullName, dentalProjectFileName);
                     }
                 }
             }

@@ -97,8 +97,7 @@ namespace SylaNex.Trios.Model.Trios
                 if (ScanFiles == null)
                     return false;
 
-                ScanFile si = ScanFiles.FirstOrDefault(sf => sf.ScanType == ScanType.GenericPrePrep);
-                return si != null;
+                return ScanFiles.FirstOrDefault(sf => sf.ScanType == ScanType.GenericPrePrep) != null;
             }
         }
 
@@ -110,8 +109,7 @@ namespace SylaNex.Trios.Model.Trios
         /// </summary>
         public ToothWorkInfo GetMesial(ToothWorkInfo twi)
         {
-            int t0 = twi.ToothNumber;
-            string mesialId = ToothServices.GetMesialToothIdForTooth(t0 + "");
+            string mesialId = ToothServices.GetMesialToothIdForTooth(twi.ToothNumber + "");
             return ToothWorkInfos.FirstOrDefault(e => e.ToothNumber + "" == mesialId);
 
         }
