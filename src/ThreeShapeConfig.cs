@@ -46,7 +46,7 @@ namespace SylaNex.Trios
         {
             get
             {
-                string filename = System.IO.Path.Combine(((ApplicationSettingsProviderBase)Config.ApplicationSettings).ConfigDir, "ScanImport03-scantype.xml");
+                string filename = Path.Combine(Config.ApplicationSettings.ConfigDir, "ScanImport03-scantype.xml");
                 TriosScanType2DMFileNameMapping mapping = null;
 
                 if (!File.Exists(filename))

@@ -56,7 +56,7 @@ namespace SylaNex.Trios
             string key = importMode.ToString() + '#' + watchDir;
             // The lookup and the insert happen under one lock, so concurrent callers for the same
             // key get the same instance.
-            lock (_object)
+            lock (_watcherCacheLock)
             {
                 if (!_watcherCache.ContainsKey(key))
                 {
@@ -133,7 +133,7 @@ namespace SylaNex.Trios
 
         Dictionary<string, AProjectFileWatcher<ProjectArrivedEventArgs>> _watcherCache = new Dictionary<string, AProjectFileWatcher<ProjectArrivedEventArgs>>();
 
-        object _object = new object();
+        object _watcherCacheLock = new object();
 
         #endregion
     }
